@@ -55,6 +55,7 @@ namespace Bootloader
             Hex_Line line;
             int packetCounter = 0;
             byte[] packet = new byte[PAGESIZE];
+            for (int k = 0; k < packet.Length; k++) packet[k] = 0xFF;
             // The checksum is a byte sum over every page sent, including the 0xFF padding of the
             // last page, and it wraps modulo 256.
             byte checksum = 0;
@@ -80,18 +81,15 @@ namespace Bootloader
                 // placed in file order and not by address.
                 if (line.recordTyp == 0)
                 {
-                    // Bytes are copied in pairs. A record with an odd data length reads one past
-                    // the end of data and throws.
-                    for (int i = 0; i < line.datenLaenge; i += 2)
+                    // Bytes are copied one by one, so a record of any length fits.
+                    for (int i = 0; i < line.datenLaenge; i++)
                     {
                         packet[packetCounter] = line.data[i];
-                        packet[packetCounter + 1] = line.data[i + 1];
 
-                        packetCounter += 2;
+                        packetCounter++;
 
-                        // A page is sent only when exactly full. Because pairs land on even
-                        // offsets and PAGESIZE is even, the counter hits PAGESIZE exactly and
-                        // never skips past it.
+                        // A page is sent only when exactly full. Because the counter moves by one,
+                        // it hits PAGESIZE exactly and never skips past it.
                         if (packetCounter == PAGESIZE) //Paket mit Daten gefüllt
                         {
                             packetCounter = 0;

@@ -401,12 +401,12 @@ namespace Serial
                             command += ((char)sData).ToString();
                             // A packet longer than 350 characters is dropped and the input is
                             // discarded, so a missing end byte cannot make the buffer grow without
-                            // limit. The parser stays in the data state, so the next bytes still
-                            // collect into that packet.
+                            // limit. The parser then waits for the next '#'.
                             if (command.Length > 350) //falls das letzte Endbyte gefehlt hat.
                             {
                                 command = "";
                                 serialPort1.DiscardInBuffer();
+                                receiver_status = 0;
                             }
                         }
                         else
@@ -431,8 +431,8 @@ namespace Serial
                                 }
                             }
                             // This raises the event for every finished packet, whether valid, in
-                            // error or overrun. It throws if no handler is attached.
-                            BotEvent(sender, ev);
+                            // error or overrun, when a handler is attached.
+                            BotEvent?.Invoke(sender, ev);
                             receiver_status = 0;
                             command = "";
                         }
