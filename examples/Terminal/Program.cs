@@ -14,7 +14,7 @@ SerialCom.BotEvent += (sender, ev) =>
         + $" error {com.IsMessageError()} overrun {com.IsMessageOverrun()}");
     com.InvalidateMessage();
 };
-string? line;
+string line;
 while ((line = Console.ReadLine()) != null)
 {
     com.SerialWrite(com.CreateMessage(args[1][0], (char)int.Parse(args[2]), line));

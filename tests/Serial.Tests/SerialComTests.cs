@@ -11,7 +11,7 @@ public class SerialComTests : IDisposable
     private readonly SerialPort robot;
     private readonly int opened;
     private int events;
-    private string? firstPacket;
+    private string firstPacket;
 
     public SerialComTests()
     {
