@@ -11,11 +11,14 @@ namespace Stubs
     {
         public readonly string PcEnd;
         public readonly string RobotEnd;
+        private readonly string folder;
         private readonly Process socat;
 
-        // Makes the two ends as links in folder and waits until both are there.
+        // Makes the two ends as links in folder and waits until both are there. Dispose removes
+        // the folder.
         public Cable(string folder)
         {
+            this.folder = folder;
             Directory.CreateDirectory(folder);
             PcEnd = Path.Combine(folder, "pc");
             RobotEnd = Path.Combine(folder, "robot");
@@ -29,6 +32,7 @@ namespace Stubs
         {
             socat.Kill();
             socat.WaitForExit();
+            Directory.Delete(folder, true);
         }
     }
 }

@@ -32,7 +32,6 @@ public class FlashTests : IDisposable
         pc.Close();
         device.Close();
         cable.Dispose();
-        Directory.Delete(folder, true);
     }
 
     // Writes data as an Intel HEX file of records of recordLength bytes and an EOF record.
