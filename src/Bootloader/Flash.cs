@@ -37,8 +37,7 @@ namespace Bootloader
         private Hex_Line parse_line(String line)
         {
             Hex_Line hexline;
-            // Hex digits must be upper case, because ArbitraryToDecimalSystem only looks digits up
-            // in an upper-case alphabet.
+            // Hex digits may be upper or lower case; ArbitraryToDecimalSystem reads both.
             hexline.datenLaenge = (int)ArbitraryToDecimalSystem(line.Substring(1, 2).ToCharArray(), 16);
             hexline.recordTyp = (int)ArbitraryToDecimalSystem(line.Substring(7, 2).ToCharArray(), 16);
             hexline.data = new byte[hexline.datenLaenge];
@@ -64,7 +63,7 @@ namespace Bootloader
                 return;
 
             DirectoryInfo info = new DirectoryInfo(file_name);
-            StreamReader sr = new StreamReader(file_name);
+            using StreamReader sr = new StreamReader(file_name);
             progress.Value = 0;
             serialPort.DiscardInBuffer();
             serialPort.DiscardOutBuffer();
@@ -74,7 +73,7 @@ namespace Bootloader
 
             while (read_line != null)
             {
-                // A malformed line throws out of this method and leaves the reader open.
+                // A malformed line throws out of this method; the using declaration closes the reader.
                 line = parse_line(read_line);
                 // Only data records (type 0) fill the page and the EOF record (type 1) flushes it.
                 // Every other record type, including address records, is skipped, so data is
@@ -221,7 +220,7 @@ namespace Bootloader
                 }
 
                 //the integral/numeric value of c in the radix base
-                int rVal = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ".IndexOf(c);
+                int rVal = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ".IndexOf(char.ToUpperInvariant(c));
 
                 //was the character invalid for the specified radix?
                 if (rVal == -1)

@@ -198,6 +198,8 @@ namespace Serial
         //Baudrate ist immer 57600, Parität ist immer NONE und die DataBits sind immer 8.
         public int InitPort(string ComPort)
         {
+            // A port this instance still holds open is closed before the new one replaces it.
+            ClosePort();
             serialPort1 = new SerialPort();
             // The handler is attached before Open so that no incoming bytes are missed. ClosePort
             // detaches it again.
@@ -216,6 +218,7 @@ namespace Serial
             catch //falls der angegebene COM-Port nicht geladen werden kann, wird eine Fehlermeldung ausgegeben.
             {
                 this.isOpen = false;
+                serialPort1.Close();
                 // Returns 1 on any failure to open the port and 0 on success.
                 return 1;
             }
@@ -385,11 +388,10 @@ namespace Serial
                         }
                         break;
                     case 1:
-                        message_adr = (char)sData;
                         command += ((char)sData).ToString();
                         receiver_status = receiver_status + 1;
                         break;
-                    case 2: message_cmd = (char)sData;
+                    case 2:
                         command += ((char)sData).ToString();
                         receiver_status = receiver_status + 1;
                         break;
@@ -413,13 +415,16 @@ namespace Serial
                         {
                             // A new packet is not decoded while the previous one is still marked
                             // valid. It is dropped and only the overrun flag is set, until
-                            // InvalidateMessage is called.
+                            // InvalidateMessage is called; address and command stay those of the
+                            // kept message.
                             if (messagevalid)
                             {
                                 messageoverrun = true;
                             }
                             else
                             {
+                                message_adr = command[1];
+                                message_cmd = command[2];
                                 botmessage = SerialCom.DecodeMessage(command);
                                 if (botmessage == "")
                                 {

@@ -164,7 +164,7 @@ public class FlashTests : IDisposable
     {
         Assert.Equal(31, Flash.ArbitraryToDecimalSystem("1F".ToCharArray(), 16));
         Assert.Equal(-10, Flash.ArbitraryToDecimalSystem("-1010".ToCharArray(), 2));
-        Assert.Equal("number", Assert.Throws<ArgumentException>(() => Flash.ArbitraryToDecimalSystem("1f".ToCharArray(), 16)).ParamName);
+        Assert.Equal("number", Assert.Throws<ArgumentException>(() => Flash.ArbitraryToDecimalSystem("1.".ToCharArray(), 16)).ParamName);
         Assert.Throws<ArgumentException>(() => Flash.ArbitraryToDecimalSystem("1".ToCharArray(), 37));
     }
 }

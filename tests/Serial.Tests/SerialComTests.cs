@@ -133,6 +133,8 @@ public class SerialComTests : IDisposable
         Assert.True(com.IsMessageValid());
         Assert.True(com.IsMessageOverrun());
         Assert.Equal("HELLO\0\0\0\0", com.GetLastMessage());
+        Assert.Equal('c', com.GetMessageAdr());
+        Assert.Equal('c', com.GetMessageCmd());
 
         com.InvalidateMessage();
         Assert.False(com.IsMessageValid());
@@ -144,11 +146,12 @@ public class SerialComTests : IDisposable
     public void DroppedLongPacketDoesNotLeakIntoTheNext()
     {
         robot.Write("#bx" + new string('A', 348));
-        // The drop discards what is buffered, so the good packet goes again until one arrives.
+        // The drop discards what is buffered, so the dropped packet's tail with its end byte and
+        // the good packet go again until one arrives.
         string packet = com.CreateMessage('e', (char)4, "short");
         WaitFor(() =>
         {
-            robot.Write(packet);
+            robot.Write("AAAA\r" + packet);
             Thread.Sleep(300);
             return events > 0;
         });
