@@ -120,34 +120,34 @@ namespace Serial
             string sendmessage = "";
             byte input1, input2, input3;
 
-            int lentgh = message.Length;
+            int length = message.Length;
             int nextstart = 0;
 
-            while (lentgh > 0)
+            while (length > 0)
             {
-                if (lentgh > 0)
+                if (length > 0)
                 {
                     // Characters above 0xFF lose their high byte in this cast.
                     input1 = (byte)message[nextstart++];
-                    lentgh--;
+                    length--;
                 }
                 else
                 {
                     input1 = 0;
                 }
-                if (lentgh > 0)
+                if (length > 0)
                 {
                     input2 = (byte)message[nextstart++];
-                    lentgh--;
+                    length--;
                 }
                 else
                 {
                     input2 = 0;
                 }
-                if (lentgh > 0)
+                if (length > 0)
                 {
                     input3 = (byte)message[nextstart++];
-                    lentgh--;
+                    length--;
                 }
                 else
                 {
