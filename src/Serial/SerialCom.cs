@@ -104,8 +104,8 @@ namespace Serial
                 // Each group of four 6-bit characters gives three 8-bit characters, the reverse of
                 // EncodeMessage.
                 v1 = (uint)((a << 2) | (b >> 4));
-                v2 = (uint)(((b & 0xF) << 4) | (c >> 2));
-                v3 = (uint)(((c & 3) << 6) | t);
+                v2 = ((b & 0xF) << 4) | (c >> 2);
+                v3 = ((c & 3) << 6) | t;
 
                 cs += ((char)v1).ToString();
                 cs += ((char)v2).ToString();
@@ -356,12 +356,12 @@ namespace Serial
         public int MessageReadInt32(string command)
         {
             int pos = 0;
-            int b = (int)(command[pos++]); // byte14
-            int m1 = (int)(command[pos++]); // byte24
-            int m2 = (int)(command[pos++]); // byte34
+            int b = command[pos++]; // byte14
+            int m1 = command[pos++]; // byte24
+            int m2 = command[pos++]; // byte34
             // Rebuilds the value from the four bytes, high byte first: ((b3*256 + b2)*256 +
             // b1)*256 + b0.
-            return ((int)(((((command[pos++] << 8) + m2) << 8) + m1) << 8) + b); // byte44
+            return ((((((command[pos++] << 8) + m2) << 8) + m1) << 8) + b); // byte44
         }
 
 
