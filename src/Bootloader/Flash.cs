@@ -13,7 +13,7 @@ namespace Bootloader
     {
         private static int PAGESIZE = 256;
         /// <summary>
-        /// This holds PAGESIZE plus one, and the flashing code shown here never reads it.
+        /// This holds PAGESIZE plus one, and nothing reads it.
         /// </summary>
         private static int PACKET_LENGTH = PAGESIZE + 1;
 
@@ -43,8 +43,7 @@ namespace Bootloader
             hexline.data = new byte[hexline.datenLaenge];
             for (int i = 0; i < hexline.datenLaenge * 2; i += 2)
             {
-                byte c = (byte)ArbitraryToDecimalSystem(line.Substring(9 + i, 2).ToCharArray(), 16);
-                hexline.data[i / 2] = c;
+                hexline.data[i / 2] = (byte)ArbitraryToDecimalSystem(line.Substring(9 + i, 2).ToCharArray(), 16);
             }
             return hexline;
         }
@@ -62,7 +61,6 @@ namespace Bootloader
             if (MessageBox.Show("Wirklich flashen?\n" + file_name, "HEX flashen?", MessageBoxButtons.YesNo) == DialogResult.No)
                 return;
 
-            DirectoryInfo info = new DirectoryInfo(file_name);
             using StreamReader sr = new StreamReader(file_name);
             progress.Value = 0;
             serialPort.DiscardInBuffer();
